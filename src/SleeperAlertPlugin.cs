@@ -12,7 +12,7 @@ namespace SleeperAlert
     /// <summary>
     /// 在游戏里检测哪个玩家把休眠怪弄醒了、谁对队友造成了友伤,并进行播报。
     /// </summary>
-    [BepInPlugin("com.gtfo.sleeperalert", "SleeperAlert", "1.5.2")]
+    [BepInPlugin(MyPluginInfo.PLUGIN_GUID, MyPluginInfo.PLUGIN_NAME, MyPluginInfo.PLUGIN_VERSION)]
     [BepInProcess("GTFO.exe")]
     public class SleeperAlertPlugin : BasePlugin
     {
@@ -93,7 +93,7 @@ namespace SleeperAlert
 
             // Each patch class is applied on its own, so adding a new patch class means adding a
             // PatchAll line here.
-            _harmony = new Harmony("com.gtfo.sleeperalert");
+            _harmony = new Harmony(MyPluginInfo.PLUGIN_GUID);
             _harmony.PatchAll(typeof(WakeUpPatch));
             _harmony.PatchAll(typeof(ChatMessagePatch));
             _harmony.PatchAll(typeof(UpdateTickPatch));
