@@ -77,7 +77,7 @@ namespace SleeperAlert
         {
             if (!SleeperAlertPlugin.FriendlyFireEnabled.Value) return;
             // 不低于 -0.01 的变化(回血或极小伤害)一律不算
-            if (addHealth >= -0.01f) return;
+            if (addHealth >= -MinDamage) return;
             if (sourceAgent == null) return;
             try
             {
