@@ -117,7 +117,7 @@ internal static class WakeReporter
         HandleWake(ai, agent, now);
     }
 
-    // ES_ScoutScream.DoWakeup 负责委派唤醒其他沉睡者。
+    // ES_ScoutScream.DoStartScream 负责委派唤醒其他沉睡者。
     public static void OnScoutScream(ES_ScoutScream state)
     {
         if (!SleeperAlertPlugin.Enabled.Value)
